@@ -61,9 +61,9 @@ public class KeepProgressPlugin : BaseUnityPlugin {
             Log.LogInfo("Kept progress deleted (ForgetSavedProgress was on).");
         }
 
-        Assembly ra = typeof(RunSave).Assembly;
-        Type store = ra.GetType("RepoRPG.RunStore", true);
-        Type json = ra.GetType("RepoRPG.Json", true);
+        Assembly rpgAssembly = typeof(RunSave).Assembly;
+        Type store = rpgAssembly.GetType("RepoRPG.RunStore", true);
+        Type json = rpgAssembly.GetType("RepoRPG.Json", true);
         StoreData = store.GetProperty("Data", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         StoreOwner = store.GetProperty("OwnerId", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         StoreKey = store.GetProperty("RunKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -71,9 +71,9 @@ public class KeepProgressPlugin : BaseUnityPlugin {
         Normalize = store.GetMethod("Normalize", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         JsonSerialize = json.GetMethod("Serialize", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         // Deserialize<T> is generic; captured with its type argument.
-        MethodInfo des = json.GetMethod("Deserialize", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        MethodInfo deserialize = json.GetMethod("Deserialize", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         // If Deserialize is absent, this stays null and the check below turns the add-on off.
-        JsonDeserialize = des == null ? null : des.MakeGenericMethod(typeof(RunSave));
+        JsonDeserialize = deserialize == null ? null : deserialize.MakeGenericMethod(typeof(RunSave));
         // If any member is missing, return before patching, so the hooks never run against null
         // reflection handles.
         if (StoreData == null || StoreOwner == null || StoreKey == null || IsTempKey == null || Normalize == null
@@ -81,9 +81,9 @@ public class KeepProgressPlugin : BaseUnityPlugin {
             Log.LogError("This RepoRPG version doesn't match what Keep Progress expects; the add-on is off."); return;
         }
 
-        Harmony h = new Harmony(Guid);
-        h.Patch(AccessTools.Method(store, "SaveNow"), postfix: new HarmonyMethod(typeof(KeepProgressPlugin), "AfterSave"));
-        h.Patch(AccessTools.Method(store, "Use"), postfix: new HarmonyMethod(typeof(KeepProgressPlugin), "AfterUse"));
+        Harmony harmony = new Harmony(Guid);
+        harmony.Patch(AccessTools.Method(store, "SaveNow"), postfix: new HarmonyMethod(typeof(KeepProgressPlugin), "AfterSave"));
+        harmony.Patch(AccessTools.Method(store, "Use"), postfix: new HarmonyMethod(typeof(KeepProgressPlugin), "AfterUse"));
         Log.LogInfo("RepoRPG Keep Progress loaded. Kept copies live in " + Folder);
     }
 
